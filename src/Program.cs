@@ -2,7 +2,9 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.Devices;
 using System.Diagnostics;
@@ -83,7 +85,7 @@ namespace DorlaTra
             // when a file it would write already exists.
             if (System.IO.Directory.Exists(Path.Combine(baseDir, "Ambidata.Updater")))
             {
-                Directory.Delete("./Ambidata.Updater",true);
+                Directory.Delete(Path.Combine(baseDir, "Ambidata.Updater"),true);
             }
             string zipPath = Path.Combine(baseDir, "Ambidata.Updater.zip");
             // The zip must sit next to the executable, or this throws before any check runs.
@@ -157,7 +159,7 @@ namespace DorlaTra
                 // 1073741824 is 2^30, so the value is in GiB. For example, 8589934592 bytes gives
                 // 8.0.
                 double ram = _ram / 1073741824.0;
-                String targetVersion = AppDomain.CurrentDomain.SetupInformation.TargetFrameworkName;
+                String targetVersion = AppDomain.CurrentDomain.SetupInformation.TargetFrameworkName ?? Assembly.GetEntryAssembly().GetCustomAttribute<TargetFrameworkAttribute>().FrameworkName;
                 var version = "";
                 int versionindex = targetVersion.IndexOf("Version=");
                 if (versionindex >= 0)
