@@ -249,9 +249,10 @@ namespace DorlaTra
                         incompatibilidades += "\n" + crystalInco;
                     }
                 }
-                // The relative path resolves against the working directory. UseShellExecute starts
-                // the updater as a separate process, and this launcher does not wait for it.
-                string updater = @".\Ambidata.Updater\Ambidata.Updater.exe";
+                // The updater is started from where it was extracted, beside the executable, and
+                // keeps the working directory. UseShellExecute starts it as a separate process,
+                // and this launcher does not wait for it.
+                string updater = Path.Combine(baseDir, "Ambidata.Updater", "Ambidata.Updater.exe");
                 var procStartInfo = new ProcessStartInfo
                 {
                     FileName = updater,

@@ -86,6 +86,17 @@ namespace DorlaTra.Tests
         }
 
         [Fact]
+        public void DeOutraPastaDeTrabalhoSimIniciaOAtualizadorDaPastaDoPrograma()
+        {
+            string trabalho = Directory.CreateDirectory(Caminho("trabalho")).FullName;
+            Correr("chmod", "777", pasta, trabalho);
+            var processo = Iniciar("en-GB", trabalho: trabalho);
+            Responder("Inst", "Return");
+            Terminar(processo);
+            Assert.True(AtualizadorCorreu(trabalho));
+        }
+
+        [Fact]
         public void EmEspanholNaoListaOsFicheirosPresentesENaoNaoIniciaNada()
         {
             File.WriteAllText(Caminho("db.config"), "<connectionStrings />");
