@@ -104,13 +104,13 @@ namespace DorlaTra
                 // writable.
                 DirectoryInfo dirInfo = new DirectoryInfo(Environment.CurrentDirectory);
                 String newPath = System.IO.Path.Combine(dirInfo.FullName, "Logs");
-                bool exception = false;
+                bool temporario = false;
                 if (System.IO.Directory.Exists(newPath))
                 {
                     // When Logs already exists, the test runs on a throwaway GUID-named folder
-                    // instead, which is deleted again at line 112.
+                    // instead, which is deleted again once written.
                     newPath = System.IO.Path.Combine(dirInfo.FullName, System.Guid.NewGuid().ToString());
-                    exception = true;
+                    temporario = true;
                 }
                 System.IO.Directory.CreateDirectory(newPath);
 
@@ -118,9 +118,9 @@ namespace DorlaTra
                 StreamWriter file = new StreamWriter(readmeFile, false);
                 file.WriteLine("Pasta com ficheiros de log / Carpeta con archivos de registro");
                 file.Close();
-                if (exception)
+                if (temporario)
                 {
-                    exception = false;
+                    temporario = false;
                     System.IO.Directory.Delete(newPath, true);
                     // After the throwaway folder passes, writing inside the real Logs folder is
                     // tested too. An existing readme.txt there is never overwritten; a GUID-named
@@ -129,12 +129,12 @@ namespace DorlaTra
                     if (System.IO.File.Exists(readmeFile))
                     {
                         readmeFile = System.IO.Path.Combine(System.IO.Path.Combine(dirInfo.FullName, "Logs"), System.Guid.NewGuid().ToString() + ".txt");
-                        exception = true;
+                        temporario = true;
                     }
                     file = new StreamWriter(readmeFile, false);
                     file.WriteLine("Pasta com ficheiros de log / Carpeta con archivos de registro");
                     file.Close();
-                    if (exception)
+                    if (temporario)
                     {
                         System.IO.File.Delete(readmeFile);
                     }
