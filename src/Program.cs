@@ -154,11 +154,9 @@ namespace DorlaTra
             else
             {
 
-                ComputerInfo ci = new ComputerInfo();
-                UInt64 _ram = ci.TotalPhysicalMemory;
                 // 1073741824 is 2^30, so the value is in GiB. For example, 8589934592 bytes gives
                 // 8.0.
-                double ram = _ram / 1073741824.0;
+                double ram = new ComputerInfo().TotalPhysicalMemory / 1073741824.0;
                 String targetVersion = AppDomain.CurrentDomain.SetupInformation.TargetFrameworkName ?? Assembly.GetEntryAssembly().GetCustomAttribute<TargetFrameworkAttribute>().FrameworkName;
                 var version = "";
                 int versionindex = targetVersion.IndexOf("Version=");
@@ -178,11 +176,10 @@ namespace DorlaTra
                 double bytesDisp = 0;
                 // DriveInfo takes the drive root from the base directory path. The free space is
                 // reported as 0 when the drive is not ready, which then fails the 20 GiB check.
-                DriveInfo drive = new DriveInfo(AppDomain.CurrentDomain.BaseDirectory);
+                DriveInfo drive = new DriveInfo(baseDir);
                 if (drive != null && drive.IsReady)
                 {
-                    long bytes = drive.TotalFreeSpace;
-                    bytesDisp = bytes / 1073741824.0;
+                    bytesDisp = drive.TotalFreeSpace / 1073741824.0;
                 }
                 String crystalP = "C:\\\\Program Files (x86)\\\\SAP BusinessObjects\\\\Crystal Reports for .NET Framework 4.0\\\\Common\\\\SAP BusinessObjects Enterprise XI 4.0\\\\win32_x86";
                 // The 32-bit runtime folder takes precedence. Finding only the 64-bit folder
